@@ -3,26 +3,19 @@ using Microsoft.AspNetCore.Http;
 using Nop.Plugin.Payments.Satispay.Infrastructure;
 using Nop.Plugin.Payments.Satispay.Models;
 using Nop.Plugin.Payments.Satispay.Validators;
-using Nop.Services.Localization;
+using Nop.Web;
 using Xunit;
 
 namespace Satispay.Tests;
 
 public class RuleTests
 {
-    class Resources : ILocalizationService
-    {
-        public Task<string> GetResourceAsync(string resourceKey) => Task.FromResult("text of " + resourceKey);
-        public Task AddOrUpdateLocaleResourceAsync(string resourceName, string resourceValue) => Task.CompletedTask;
-        public Task DeleteLocaleResourceAsync(string resourceName) => Task.CompletedTask;
-    }
-
     [Fact]
     public void PaymentTimeoutMustNotBeNegative()
     {
-        var validator = new ConfigurationValidator(new Resources());
+        var validator = new ConfigurationValidator(new LocalizationService());
         var refused = validator.Validate(new ConfigurationModel { PaymentTimeout = -1 });
-        Assert.Equal("text of Plugins.Payments.Satispay.Fields.PaymentTimeout.RangeValidation", Assert.Single(refused.Errors).ErrorMessage);
+        Assert.Equal("Plugins.Payments.Satispay.Fields.PaymentTimeout.RangeValidation", Assert.Single(refused.Errors).ErrorMessage);
         Assert.True(validator.Validate(new ConfigurationModel { PaymentTimeout = 0 }).IsValid);
         Assert.True(validator.Validate(new ConfigurationModel { PaymentTimeout = 30 }).IsValid);
     }

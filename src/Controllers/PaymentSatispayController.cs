@@ -219,7 +219,7 @@ namespace Nop.Plugin.Payments.Satispay.Controllers
         [HttpPost]
         [AuthorizeAdmin]
         [Area(AreaNames.Admin)]
-        public async Task<Task<IActionResult>> GetKeyId(ConfigurationModel model)
+        public async Task<IActionResult> GetKeyId(ConfigurationModel model)
         {
             // The first save stores the current model, including the public key, before the
             // activation code is exchanged. The key id returned is then saved by the second
@@ -229,7 +229,7 @@ namespace Nop.Plugin.Payments.Satispay.Controllers
             // Throws if ActivationCode is null.
             model.KeyId = await _satispayClient.GetKeyId(model.ActivationCode.Trim());
 
-            return Configure(model);
+            return await Configure(model);
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace Nop.Plugin.Payments.Satispay.Controllers
             return Content("");
         }
 
-        public IActionResult CancelOrder(FormCollection form)
+        public IActionResult CancelOrder(IFormCollection form)
         {
             return RedirectToRoute("HomePage");
         }

@@ -20,7 +20,7 @@ namespace Nop.Plugin.Payments.Satispay.Infrastructure
         public void Register(IServiceCollection services, ITypeFinder typeFinder, AppSettings appSettings)
         {
             services.AddSingleton<ILicenseValidator, LicenseValidator>();
-            services.AddSingleton<IUrlProvider, UrlProvider>();
+            services.AddScoped<IUrlProvider, UrlProvider>();
             services.AddSingleton<IRsaKeyService, RsaKeyService>();
         }
 

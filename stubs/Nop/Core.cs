@@ -62,6 +62,7 @@ namespace Nop.Core.Domain.Orders
         public int Id { get; set; }
         public Guid OrderGuid { get; set; }
         public decimal OrderTotal { get; set; }
+        public decimal RefundedAmount { get; set; }
         public string PaymentMethodSystemName { get; set; }
         public string AuthorizationTransactionId { get; set; }
         public OrderStatus OrderStatus { get; set; }
