@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Orders;
 using Nop.Plugin.Payments.Satispay;
 using Nop.Web;
+using SatispayServer;
 
 namespace Satispay.Tests;
 
@@ -13,6 +16,9 @@ public sealed class Store : IAsyncDisposable
     public WebApplication App { get; private init; }
     public HttpClient Client { get; private init; }
     public string Url { get; private init; }
+    public WebApplication Service { get; private set; }
+
+    public Dictionary<string, JsonObject> Payments => Service.Services.GetRequiredService<Dictionary<string, JsonObject>>();
 
     public static int FreePort()
     {
@@ -35,6 +41,37 @@ public sealed class Store : IAsyncDisposable
         return new Store { App = app, Client = client, Url = url };
     }
 
+    /// <summary>With the payment service's stand-in on a port of its own, the store's calls pointed at it.</summary>
+    public static async Task<Store> StartWithService()
+    {
+        var serviceUrl = $"http://127.0.0.1:{FreePort()}";
+        var service = PaymentServer.Build("--urls", serviceUrl, "--ActivationCodes", "CODE-1,CODE-2", "--Logging:LogLevel:Default", "Warning");
+        await service.StartAsync();
+        var store = await Start("--PaymentServiceAddress", serviceUrl);
+        store.Service = service;
+        return store;
+    }
+
+    /// <summary>Posts the configuration form as the page holds it (the stored settings), with the changes first.</summary>
+    public Task<HttpResponseMessage> Configure(string action, string changes)
+    {
+        var settings = Settings();
+        return Post("Admin/PaymentSatispay/" + action, changes + $"&AdditionalFee={settings.AdditionalFee}&PaymentTimeout={settings.PaymentTimeout}" +
+            $"&UseStagingSite={settings.UseStagingSite}&KeyId={settings.KeyId}&PrivateKey={Uri.EscapeDataString(settings.PrivateKey ?? "")}" +
+            $"&PublicKey={Uri.EscapeDataString(settings.PublicKey ?? "")}");
+    }
+
+    /// <summary>Places an order of the cart from the given address; its payment id is in the redirect.</summary>
+    public async Task<(Order Order, string PaymentId, string Redirect)> Checkout(string cart, string url = null)
+    {
+        var response = await Client.PostAsync((url ?? Url) + "/Checkout/Confirm",
+            new StringContent(cart, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded"));
+        var redirect = response.Headers.Location?.ToString() ?? await Text(response);
+        var paymentId = redirect.Split('/').Last();
+        var order = await Get<OrderStore>().GetOrderByGuidAsync(Guid.Parse((string)Payments[paymentId]["metadata"]["orderGuid"]));
+        return (order, paymentId, redirect);
+    }
+
     public T Get<T>() => App.Services.GetRequiredService<T>();
 
     public SatispayPaymentSettings Settings(int storeId = 0) =>
@@ -49,5 +86,7 @@ public sealed class Store : IAsyncDisposable
     {
         Client.Dispose();
         await App.DisposeAsync();
+        if (Service != null)
+            await Service.DisposeAsync();
     }
 }

@@ -3,6 +3,7 @@ using FluentValidation;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding.Metadata;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Services.Localization;
 
@@ -74,6 +75,25 @@ namespace Nop.Web.Framework.Infrastructure.Extensions
 {
     public static class HttpClientBuilderExtensions
     {
-        public static IHttpClientBuilder WithProxy(this IHttpClientBuilder httpClientBuilder) => httpClientBuilder;
+        /// <summary>
+        /// With the host setting PaymentServiceAddress (such as http://127.0.0.1:5100), every request goes to that
+        /// address with its path, query, headers and body unchanged: the Host header still names the service.
+        /// </summary>
+        public static IHttpClientBuilder WithProxy(this IHttpClientBuilder httpClientBuilder) =>
+            httpClientBuilder.AddHttpMessageHandler(provider =>
+                new ServiceAddressHandler(provider.GetRequiredService<IConfiguration>()["PaymentServiceAddress"]));
+    }
+
+    public class ServiceAddressHandler(string address) : DelegatingHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (!string.IsNullOrEmpty(address))
+            {
+                request.Headers.Host ??= request.RequestUri.Authority;
+                request.RequestUri = new Uri(new Uri(address), request.RequestUri.PathAndQuery);
+            }
+            return base.SendAsync(request, cancellationToken);
+        }
     }
 }
