@@ -83,9 +83,10 @@ public class OrderController(IPaymentPluginManager pluginManager, OrderStore ord
     public async Task<IActionResult> Retry(int id)
     {
         var order = orders.GetOrderById(id);
-        if (order.PaymentStatus != PaymentStatus.Pending || !await (await Method(order)).CanRePostProcessPaymentAsync(order))
+        var method = await Method(order);
+        if (order.PaymentStatus != PaymentStatus.Pending || !await method.CanRePostProcessPaymentAsync(order))
             return BadRequest("The payment cannot be retried yet");
-        await (await Method(order)).PostProcessPaymentAsync(new PostProcessPaymentRequest { Order = order });
+        await method.PostProcessPaymentAsync(new PostProcessPaymentRequest { Order = order });
         return new EmptyResult();
     }
 
