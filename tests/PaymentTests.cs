@@ -68,7 +68,7 @@ public class PaymentTests
         Assert.Contains($"Error: Satispay ERROR for order #0", store.Get<HostLog>().Entries);
         Assert.Equal(PaymentStatus.Pending, order.PaymentStatus);
 
-        var paid = await store.Client.PostAsync(store.Service.Urls.First() + "/pay/" + paymentId, null);
+        var paid = await store.Pay(paymentId);
         Assert.Equal($"{store.Url}/Checkout/Completed?orderId={order.OrderGuid}", paid.Headers.Location.ToString());
         Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
         await store.Client.GetAsync(callback);
@@ -82,7 +82,7 @@ public class PaymentTests
     {
         await using var store = await Registered();
         var (order, paymentId, _) = await store.Checkout(Cart);
-        await store.Client.PostAsync(store.Service.Urls.First() + "/pay/" + paymentId, null);
+        await store.Pay(paymentId);
 
         await store.Post($"Admin/Order/{order.Id}/Refund", "amount=10");
         Assert.Equal(PaymentStatus.PartiallyRefunded, order.PaymentStatus);
@@ -111,7 +111,7 @@ public class PaymentTests
     {
         await using var store = await Registered();
         var (order, paymentId, _) = await store.Checkout(Cart);
-        await store.Client.PostAsync(store.Service.Urls.First() + "/pay/" + paymentId, null);
+        await store.Pay(paymentId);
         await store.Configure("Configure", "KeyId=unknown");
         var refused = await store.Text(await store.Post($"Admin/Order/{order.Id}/Refund", ""));
         Assert.Contains("code: <invalid_key_id>\nmessage: <The key id is not registered>", refused);

@@ -72,6 +72,9 @@ public sealed class Store : IAsyncDisposable
         return (order, paymentId, redirect);
     }
 
+    /// <summary>The shopper pays on the payment service's pay page.</summary>
+    public Task<HttpResponseMessage> Pay(string paymentId) => Client.PostAsync(Service.Urls.First() + "/pay/" + paymentId, null);
+
     public T Get<T>() => App.Services.GetRequiredService<T>();
 
     public SatispayPaymentSettings Settings(int storeId = 0) =>

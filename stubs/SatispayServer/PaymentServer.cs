@@ -76,10 +76,13 @@ public static class PaymentServer
             return payment;
         }
 
+        long Refunded(string parentId) =>
+            payments.Values.Where(payment => (string)payment["parentPayment"] == parentId).Sum(payment => (long)payment["amountUnit"]);
+
         // A refund may not take the parent's refunds beyond its amount.
         IResult Refund(JsonObject parent, JsonObject refund)
         {
-            var refunded = payments.Values.Where(payment => (string)payment["parentPayment"] == (string)parent["id"]).Sum(payment => (long)payment["amountUnit"]);
+            var refunded = Refunded((string)parent["id"]);
             if ((string)parent["status"] != "ACCEPTED" || refunded + (long)refund["amountUnit"] > (long)parent["amountUnit"])
                 return Error(400, "refund_refused", $"Payment {parent["id"]} is {parent["status"]} with {(long)parent["amountUnit"] - refunded} left to refund");
             refund["parentPayment"] = (string)parent["id"];
@@ -124,7 +127,7 @@ public static class PaymentServer
                     return Error(400, "invalid_action", "The action must be CANCEL_OR_REFUND");
                 if ((string)payment["status"] != "PENDING")
                     return Refund(payment, new JsonObject { ["flow"] = "REFUND", ["currency"] = (string)payment["currency"],
-                        ["amountUnit"] = (long)payment["amountUnit"] - payments.Values.Where(p => (string)p["parentPayment"] == id).Sum(p => (long)p["amountUnit"]) });
+                        ["amountUnit"] = (long)payment["amountUnit"] - Refunded(id) });
                 payment["status"] = "CANCELED";
                 return Json(payment);
             }
