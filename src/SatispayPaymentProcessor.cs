@@ -544,7 +544,7 @@ namespace Nop.Plugin.Payments.Satispay
                     await _orderService.InsertOrderNoteAsync(new OrderNote()
                     {
                         OrderId = order.Id,
-                        CreatedOnUtc = DateTime.Now,
+                        CreatedOnUtc = DateTime.UtcNow,
                         Note = $"Satispay payment <{order.AuthorizationTransactionId}> canceled"
                     });
                 }
@@ -553,7 +553,7 @@ namespace Nop.Plugin.Payments.Satispay
                     await _orderService.InsertOrderNoteAsync(new OrderNote()
                     {
                         OrderId = order.Id,
-                        CreatedOnUtc = DateTime.Now,
+                        CreatedOnUtc = DateTime.UtcNow,
                         Note =
                             $"Error while canceling Satispay payment <{order.AuthorizationTransactionId}>: {ex.Message}"
                     });
